@@ -14,7 +14,7 @@ class AndroidPositioning : Brimeto.Ssi.DriverCommon.Interfaces.Gnss.Positioning.
         // Subscribed in the constructor, so the state becomes ChannelReady on every later connect
         // without any call to start.
         this.sensor.ConnectionStateChanged += new EventHandler<Brimeto.Ssi.Connection.ConnectionStateChangedEventArgs>(SensorBase_ConnectionStateChanged);
-        this.sensor.SsiPositioningProxy.NewPositioningObservations += new EventHandler<Brimeto.Ssi.Interfaces.Gnss.Positioning.PositioningObservationEventArgs>(GnssDriver_NewPositioningObservations);
+        this.sensor.Implementation.NewPositioningObservations += new EventHandler<Brimeto.Ssi.Interfaces.Gnss.Positioning.PositioningObservationEventArgs>(GnssDriver_NewPositioningObservations);
     }
 
     private void SensorBase_ConnectionStateChanged(object sender, Brimeto.Ssi.Connection.ConnectionStateChangedEventArgs e)
@@ -65,7 +65,7 @@ class AndroidPositioning : Brimeto.Ssi.DriverCommon.Interfaces.Gnss.Positioning.
         }
 
         this.CurrentStreamingState = Brimeto.Ssi.Interfaces.StreamingState.StartPending;
-        this.sensor.SsiPositioningProxy.StartPositioning();
+        this.sensor.Implementation.StartPositioning();
         // Streaming is set only after the proxy call returns; if the proxy throws, the state stays
         // StartPending.
         this.CurrentStreamingState = Brimeto.Ssi.Interfaces.StreamingState.Streaming;
@@ -75,7 +75,7 @@ class AndroidPositioning : Brimeto.Ssi.DriverCommon.Interfaces.Gnss.Positioning.
     public override void StopPositioning()
     {
         this.CurrentStreamingState = Brimeto.Ssi.Interfaces.StreamingState.StopPending;
-        sensor.SsiPositioningProxy.StopPositioning();
+        sensor.Implementation.StopPositioning();
         // Returns to ChannelReady rather than an idle state, so positioning can be restarted on
         // the same channel.
         this.CurrentStreamingState = Brimeto.Ssi.Interfaces.StreamingState.ChannelReady;

@@ -1,15 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Android.App;
 using Android.Content;
-using Android.Hardware;
 using Android.OS;
-using Android.Runtime;
-using Android.Util;
-using Android.Views;
-using Android.Widget;
-using Java.Interop;
 using Brimeto.Ssi.DriverCommon;
 using Brimeto.Ssi.DriverCommon.Connection;
 using Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android;
@@ -115,7 +108,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
         {
             // Order matters: GetInterface takes the first match, so positioning wins if both types
             // implement the requested interface.
-            yield return new DriverMetadata.AndroidPositioning(this);
+            yield return new AndroidPositioning(this);
             yield return new Features.SsiSatellites(this);
         }
 

@@ -23,7 +23,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android.Features
             _sensor = sensor;
             // Subscribed in the constructor, so updates reach NewSatelliteValues from the start
             // and are filtered there by streaming state.
-            _sensor.SsiPositioningProxy.NewSatelliteValues += new EventHandler<Interfaces.Gnss.Satellites.SatelliteUpdateEventArgs>( NewSatelliteValues);
+            _sensor.Implementation.NewSatelliteValues += new EventHandler<Interfaces.Gnss.Satellites.SatelliteUpdateEventArgs>( NewSatelliteValues);
         }
 
         #endregion
@@ -58,7 +58,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android.Features
         public override void StartSatelliteStreaming()
         {
             this.CurrentStreamingState = Brimeto.Ssi.Interfaces.StreamingState.StartPending;
-            _sensor.SsiPositioningProxy.StartSatelliteStreaming();
+            _sensor.Implementation.StartSatelliteStreaming();
             // Streaming is set only after the proxy call returns; if the proxy throws, the state
             // stays StartPending and updates remain suppressed.
             this.CurrentStreamingState = Brimeto.Ssi.Interfaces.StreamingState.Streaming;
@@ -68,7 +68,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android.Features
         public override void StopSatelliteStreaming()
         {
             this.CurrentStreamingState = Brimeto.Ssi.Interfaces.StreamingState.StopPending;
-            _sensor.SsiPositioningProxy.StopSatelliteStreaming();
+            _sensor.Implementation.StopSatelliteStreaming();
             // ChannelReady, not a disconnected state, so satellite streaming can be started again.
             this.CurrentStreamingState = Brimeto.Ssi.Interfaces.StreamingState.ChannelReady;
         }
@@ -82,7 +82,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android.Features
         /// <inheritdoc/>
 		public override System.Collections.Generic.IEnumerable< Interfaces.Gnss.Satellites.SatelliteType> ListSupportedSatelliteTypes()
         {
-            yield return Brimeto.Ssi.Interfaces.Gnss.Satellites.SatelliteType.GpsSatellite;
+            yield return Brimeto.Ssi.Interfaces.Gnss.Satellites.SatelliteType.Gps;
         }
 
         /// <inheritdoc/>
