@@ -258,7 +258,6 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
             {
                 return;
             }
-            ConnectionState = ConnectionState.Connecting;
             if (!connectionSettings.ConnectionParameters.Any())
             {
                 throw new ArgumentException("Missing connection parameters.", "connectionSettings");
@@ -275,6 +274,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
             {
                 throw new ArgumentException("Application context missing", "connectionSettings");
             }
+            ConnectionState = ConnectionState.Connecting;
 
 
             try

@@ -264,7 +264,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
             Interfaces.Gnss.Coordinates coordinates = new Interfaces.Gnss.Coordinates(DegreeToRadian(location.Longitude),
                 DegreeToRadian(location.Latitude), location.HasAltitude ? location.Altitude : 0);
 
-            bool hasSatellitesValue = location.Extras.ContainsKey("satellites");
+            bool hasSatellitesValue = location.Extras != null && location.Extras.ContainsKey("satellites");
             int satellites = hasSatellitesValue ? location.Extras.GetInt("satellites") : 0;
 
             // Location.Time counts milliseconds since the Unix epoch in UTC; e.g. 1000 gives
