@@ -115,6 +115,7 @@ public class DriverTests
         Assert.NotNull(sensor.GetInterface<SsiSatellitesBase>());
         Assert.Throws<AlreadyConnectedException>(() => sensor.Connect(Settings(context)));
         Assert.Equal(ConnectionState.Connected, sensor.ConnectionState);
+        Assert.NotNull(sensor.GetInterface<SsiSatellitesBase>());
     }
 
     [Fact]

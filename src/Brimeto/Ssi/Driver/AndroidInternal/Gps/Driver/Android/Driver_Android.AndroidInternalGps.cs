@@ -240,10 +240,6 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
         /// </exception>
         public override void Connect(ConnectionSettings connectionSettings)
         {
-            // The interfaces are cleared before any check, so they stay empty even when one of the
-            // checks below throws.
-            ssiInterfaces = new ISsiInterface[0];
-
             if (connectionSettings == null)
             {
                 throw new ArgumentNullException("Connection settings.");
@@ -258,6 +254,9 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
             {
                 return;
             }
+            // The interfaces are cleared only once the sensor is disconnected, so a refused call
+            // leaves a connected sensor's interfaces in place.
+            ssiInterfaces = new ISsiInterface[0];
             if (!connectionSettings.ConnectionParameters.Any())
             {
                 throw new ArgumentException("Missing connection parameters.", "connectionSettings");
