@@ -15,7 +15,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
     /// The attribute names the same metadata type that CreateDriverInformation returns, so both
     /// describe the driver identically.
     /// </summary>
-    [SensorDriver(typeof(DriverMetadata.ControlFlowHelpers))]
+    [SensorDriver(typeof(DriverMetadata.DriverInformation))]
     public class Driver : DriverCommon.DriverBase
     {
         /// <summary>
@@ -28,7 +28,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
         
         protected override IDriverInformation CreateDriverInformation()
         {
-            return new DriverMetadata.ControlFlowHelpers();
+            return new DriverMetadata.DriverInformation();
         }
         protected override ISensor CreateSensorInternal()
         {

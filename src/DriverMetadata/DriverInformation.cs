@@ -3,7 +3,7 @@ using Brimeto.Ssi;
 
 namespace DriverMetadata
 {
-    internal class ControlFlowHelpers : IDriverInformation
+    internal class DriverInformation : IDriverInformation
     {
         /// <summary>
         /// The GUID is fixed and is built anew on each read, so every read returns the same value.
