@@ -24,7 +24,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
         global::Android.Locations.GpsStatus.IListener
     {
         private const string ProviderName = LocationManager.GpsProvider;
-        private global::Android.Content.Context _service;
+        private global::Android.Content.Context _context;
         private LocationManager _locationManager;
         private bool _positioningActive;
         private bool _satelliteStreamingActive;
@@ -35,7 +35,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
 
         public void Connect(global::Android.Content.Context context)
         {
-            _service = context ?? throw new ArgumentNullException(nameof(context));
+            _context = context ?? throw new ArgumentNullException(nameof(context));
             Connect();
         }
 
@@ -43,13 +43,13 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
         {
             // The stop calls post work to the context's looper, so they run only while a context
             // is held; without one Execute would fail on a null context.
-            if (_service != null)
+            if (_context != null)
             {
                 StopSatelliteStreaming();
                 StopPositioning();
             }
 
-            _service = null;
+            _context = null;
         }
 
         private void Connect()
@@ -62,7 +62,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
                 Execute(
                     () =>
                     {
-                        _locationManager = (LocationManager) _service.
+                        _locationManager = (LocationManager) _context.
                             GetSystemService(global::Android.Content.Context.LocationService);
                         completionSignal.Set();
                     });
@@ -104,14 +104,14 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
         /// </summary>
         private void Execute(Action action)
         {
-            global::Android.OS.Handler handler = new global::Android.OS.Handler(_service.MainLooper);
+            global::Android.OS.Handler handler = new global::Android.OS.Handler(_context.MainLooper);
             try
             {
                 handler.Post(action);
             }
             finally
             {  
-                handler?.Dispose();
+                handler.Dispose();
             }
         }
 
@@ -152,7 +152,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
             // Satellite streaming gets satellites from two sources: the GPS status listener
             // registered here and the satellite arrays in location extras handled in
             // OnLocationChanged.
-            Execute(OnRequestGpsStatus);
+            Execute(RequestGpsStatusUpdates);
         }
 
         public void StopSatelliteStreaming()
@@ -462,7 +462,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
                 _locationManager.RemoveUpdates(this);
         }
 
-        private void OnRequestGpsStatus()
+        private void RequestGpsStatusUpdates()
         {
             _locationManager.AddGpsStatusListener(this);
         }
