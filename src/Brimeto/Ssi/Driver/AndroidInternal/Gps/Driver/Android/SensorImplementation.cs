@@ -269,8 +269,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
 
             // Location.Time counts milliseconds since the Unix epoch in UTC; e.g. 1000 gives
             // 00:00:01 UTC on 1 January 1970.
-            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            DateTime gpsTime = epoch.AddMilliseconds(location.Time);
+            DateTime gpsTime = DateTime.UnixEpoch.AddMilliseconds(location.Time);
 
             EventHandler<PositioningObservationEventArgs> h = NewPositioningObservations;
             if (h != null)
