@@ -13,8 +13,8 @@ class AndroidPositioning : Brimeto.Ssi.DriverCommon.Interfaces.Gnss.Positioning.
         this.sensor = sensor;
         // Subscribed in the constructor, so the state becomes ChannelReady on every later connect
         // without any call to start.
-        this.sensor.ConnectionStateChanged += new EventHandler<Brimeto.Ssi.Connection.ConnectionStateChangedEventArgs>(SensorBase_ConnectionStateChanged);
-        this.sensor.Implementation.NewPositioningObservations += new EventHandler<Brimeto.Ssi.Interfaces.Gnss.Positioning.PositioningObservationEventArgs>(GnssDriver_NewPositioningObservations);
+        this.sensor.ConnectionStateChanged += SensorBase_ConnectionStateChanged;
+        this.sensor.Implementation.NewPositioningObservations += Implementation_NewPositioningObservations;
     }
 
     private void SensorBase_ConnectionStateChanged(object sender, Brimeto.Ssi.Connection.ConnectionStateChangedEventArgs e)
@@ -26,7 +26,7 @@ class AndroidPositioning : Brimeto.Ssi.DriverCommon.Interfaces.Gnss.Positioning.
         }
     }
 
-    private void GnssDriver_NewPositioningObservations(object sender, PositioningObservationEventArgs e)
+    private void Implementation_NewPositioningObservations(object sender, PositioningObservationEventArgs e)
     {
         // Updates that arrive before StartPositioning completes, or after StopPositioning begins,
         // are dropped rather than forwarded.

@@ -23,7 +23,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android.Features
             _sensor = sensor;
             // Subscribed in the constructor, so updates reach NewSatelliteValues from the start
             // and are filtered there by streaming state.
-            _sensor.Implementation.NewSatelliteValues += new EventHandler<Interfaces.Gnss.Satellites.SatelliteUpdateEventArgs>( NewSatelliteValues);
+            _sensor.Implementation.NewSatelliteValues += NewSatelliteValues;
         }
 
         #endregion
