@@ -170,9 +170,9 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
             SatelliteContainer gpsSatellites = new SatelliteContainer();
             // Satellites come from the status snapshot current at the time of this call, not from
             // the event argument; unmappable PRNs are left out.
-            foreach (GpsSatellite ssiGpsSatellite in _locationManager.GetGpsStatus(null).Satellites.ToEnumerable())
+            foreach (GpsSatellite androidSatellite in _locationManager.GetGpsStatus(null).Satellites.ToEnumerable())
             {
-                DriverCommon.Interfaces.Gnss.Satellites.Satellite satellite = ToSatellite(ssiGpsSatellite);
+                DriverCommon.Interfaces.Gnss.Satellites.Satellite satellite = ToSatellite(androidSatellite);
                 if (satellite == null)
                     continue;
 
@@ -372,8 +372,8 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
                 h(this, new PositioningObservationEventArgs(observations));
                 try
                 {
-                    EventHandler<SatelliteUpdateEventArgs> satelliteUpdateEventArgsEvent = NewSatelliteValues;
-                    if (satelliteUpdateEventArgsEvent != null)
+                    EventHandler<SatelliteUpdateEventArgs> satelliteHandler = NewSatelliteValues;
+                    if (satelliteHandler != null)
                     {
                         if (location.Extras.ContainsKey("satellitesView") &&
                             location.Extras.ContainsKey("satellitesId") &&
@@ -412,7 +412,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
                                 gpsSatellites.Add(satellite);
                             }
 
-                            satelliteUpdateEventArgsEvent(this, new SatelliteUpdateEventArgs(gpsSatellites));
+                            satelliteHandler(this, new SatelliteUpdateEventArgs(gpsSatellites));
                         }
                     }
                 }
